@@ -1,0 +1,13 @@
+namespace FolderOrbit.Core;
+
+public enum NodeKind : byte
+{
+    /// <summary>
+    /// Backed by byte, so at most 256 distinct members fit.
+    /// </summary>
+    Directory,
+    File,
+    Symlink,
+    Other,
+    Hidden,
+}
