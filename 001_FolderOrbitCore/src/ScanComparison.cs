@@ -26,7 +26,7 @@ public sealed class ScanComparison
     public void NoteRemoval(FileNode node)
     {
         for (var p = node.Parent; p is not null; p = p.Parent)
-            _previous.TryAdd(p, p.Size);
+            _previous.TryAdd(p, p.Size + node.Size);
     }
 
     public DateTimeOffset BaselineDate { get; }
