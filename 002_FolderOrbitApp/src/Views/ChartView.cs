@@ -525,7 +525,7 @@ public sealed class ChartView : Grid
     // --- Pointer -------------------------------------------------------------
 
     private SunburstSegment? SegmentAt(ChartHit hit) =>
-        hit.Kind == ChartHitKind.Sector
+        hit.Kind == ChartHitKind.Ring
             ? SunburstLayout.SegmentAt(hit.Angle, hit.Depth, Model.Segments)
             : null;
 

@@ -1,5 +1,3 @@
-using FolderOrbit.App.Core;
-using FolderOrbit.App.Core.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;

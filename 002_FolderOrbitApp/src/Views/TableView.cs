@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Windows.System;
-using FolderOrbit.App.ViewModels;
 using FolderOrbit.Core;
 using Microsoft.UI;
 using Microsoft.UI.Text;
