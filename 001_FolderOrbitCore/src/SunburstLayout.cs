@@ -1,6 +1,6 @@
 namespace FolderOrbit.Core;
 
-public readonly record struct SunburstSegment(int Id, FileNode? Node, FileNode Parent, int Depth, double StartAngle, double EndAngle, long Size, int AggregatedCount)
+public record SunburstSegment(int Id, FileNode? Node, FileNode Parent, int Depth, double StartAngle, double EndAngle, long Size, int AggregatedCount)
 {
     public double MidAngle => (StartAngle + EndAngle) / 2;
     public bool IsAggregate => Node is null;

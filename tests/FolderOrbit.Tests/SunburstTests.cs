@@ -21,6 +21,7 @@ public sealed class SunburstTests
         Assert.Equal(Math.PI / 2, ring2[1].StartAngle, 9);
         Assert.DoesNotContain(SunburstLayout.Segments(root, maxDepth: 1), s => s.Depth > 1);
         Assert.Same(ring2[1].Node, SunburstLayout.SegmentAt(2.0, 2, segments)?.Node);
+        Assert.Null(SunburstLayout.SegmentAt(4.0, 2, segments));
     }
 
     [Fact]
