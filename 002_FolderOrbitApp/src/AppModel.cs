@@ -12,7 +12,6 @@ namespace FolderOrbit.App;
 public sealed partial class AppModel : ObservableObject
 {
     private FileNode? _root;
-    private ScanSnapshotInfo? _info;
     private CancellationTokenSource? _scanCancel;
     private CancellationTokenSource? _searchCancel;
     private TrashBatch? _lastTrash;
@@ -281,7 +280,6 @@ public sealed partial class AppModel : ObservableObject
     private void Show(FileNode root, ScanSnapshotInfo info)
     {
         _root = root;
-        _info = info;
         _lastTrash = null;
         TrashNotice = null;
         Collector.Clear();
