@@ -291,8 +291,6 @@ public sealed partial class AppModel : ObservableObject
         Current = root;
         SearchQuery = new();
         Phase = Phase.Results;
-        RefreshVolumes();
-        RefreshSavedFolders();
         UpdateCleanupTotal();
         LoadComparison(root, info.Path);
     }
