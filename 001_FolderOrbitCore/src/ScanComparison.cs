@@ -23,10 +23,11 @@ public sealed class ScanComparison
     /// gone — would otherwise silently drop the change its parents had earned. Only the
     /// first recorded change per ancestor survives: the value that existed before any
     /// change this session. The node is already detached, so its size is the removed one.
+    /// Ancestors inside new content had no previous size, so they stay new.
     public void NoteRemoval(FileNode node)
     {
         for (var p = node.Parent; p is not null; p = p.Parent)
-            _previous.TryAdd(p, p.Size + node.Size);
+            if (!IsNew(p)) _previous.TryAdd(p, p.Size + node.Size);
     }
 
     public DateTimeOffset BaselineDate { get; }

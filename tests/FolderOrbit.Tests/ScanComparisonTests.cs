@@ -44,5 +44,12 @@ public sealed class ScanComparisonTests
 
         Assert.Equal(-300, cmp.Delta(music));
         Assert.Equal(5300 - 1850 - 300, cmp.Delta(current));
+
+        var video = Tree.Dir("Video", Tree.File("a.mp4", 800), Tree.File("b.mp4", 100));
+        var fresh = ScanComparison.Compare(Tree.Root(@"C:\", Tree.Dir("New", video)), Tree.Root(@"C:\"), DateTimeOffset.UnixEpoch);
+        var a = video.Child("a.mp4");
+        a.Detach();
+        fresh.NoteRemoval(a);
+        Assert.True(fresh.IsNew(video.Child("b.mp4")));
     }
 }
