@@ -41,6 +41,9 @@ public sealed class ChartView : Grid
     private double _liftT;
     private DateTime _liftStart;
 
+    private System.ComponentModel.PropertyChangedEventHandler? _onModelChanged;
+    private System.Collections.Specialized.NotifyCollectionChangedEventHandler? _onCollectorChanged;
+
     public ChartView()
     {
         _base = new CanvasControl { ClearColor = Colors.Transparent };
@@ -102,7 +105,7 @@ public sealed class ChartView : Grid
         Loaded += (_, _) =>
         {
             StyleTooltip();
-            Model.PropertyChanged += (_, e) =>
+            Model.PropertyChanged += _onModelChanged = (_, e) =>
             {
                 switch (e.PropertyName)
                 {
@@ -110,14 +113,19 @@ public sealed class ChartView : Grid
                     // before relayout to keep stale segments out of hit and lift logic.
                     case nameof(AppModel.Segments): _hoverSegment = null; Relayout(); break;
                     case nameof(AppModel.Hovered): UpdateLift(); UpdateCenter(); UpdateTooltip(); break;
-                    case nameof(AppModel.Comparison): UpdateCenter(); _base.Invalidate(); break;
+                    case nameof(AppModel.Comparison): UpdateCenter(); _base.Invalidate(); _lift.Invalidate(); break;
                     case nameof(AppModel.ShowChanges):
                         _legend.Visibility = Model.ShowChanges ? Visibility.Visible : Visibility.Collapsed;
                         _base.Invalidate(); _lift.Invalidate(); break;
                 }
             };
-            Model.Collector.CollectionChanged += (_, _) => _base.Invalidate();
+            Model.Collector.CollectionChanged += _onCollectorChanged = (_, _) => _base.Invalidate();
             Relayout();
+        };
+        Unloaded += (_, _) =>
+        {
+            Model.PropertyChanged -= _onModelChanged;
+            Model.Collector.CollectionChanged -= _onCollectorChanged;
         };
     }
 
@@ -252,8 +260,9 @@ public sealed class ChartView : Grid
         // opacity transition smooths both.
         _base.Opacity = seg is null ? 1 : 0.6;
         // Re-lifting the same sector would restart the animation on every pointer move; comparing
-        // both Id and Node treats a segment rebuilt for the same node as unchanged.
-        if (seg?.Id == _lifted?.Id && seg?.Node == _lifted?.Node) return;
+        // both Id and Node keeps the lift of a segment rebuilt for the same node, which takes the
+        // new angles and is redrawn.
+        if (seg?.Id == _lifted?.Id && seg?.Node == _lifted?.Node) { _lifted = seg; _lift.Invalidate(); return; }
         _lifted = seg;
         _liftT = 0;
         _liftStart = DateTime.UtcNow;

@@ -28,6 +28,8 @@ namespace FolderOrbit.App.Views
     {
         private AppModel Model => MainWindow.Instance.Model;
 
+        private System.ComponentModel.PropertyChangedEventHandler? onModelChanged;
+
         public HomeView()
         {
             this.InitializeComponent();
@@ -48,9 +50,8 @@ namespace FolderOrbit.App.Views
             this.AdminBanner.IsOpen = !Shell.IsElevated;
             this.Loaded += (_, __) =>
             {
-                // The model handler is attached inside Loaded, so it is attached again every time
-                // the view is reloaded, and it is never removed.
-                this.Model.PropertyChanged += (_, e) =>
+                // The model handler is attached on every load and removed on unload.
+                this.Model.PropertyChanged += this.onModelChanged = (_, e) =>
                 {
                     if (e.PropertyName == nameof(AppModel.Volumes))
                     {
@@ -74,6 +75,7 @@ namespace FolderOrbit.App.Views
                 this.RenderFolders();
                 this.RenderHistory();
             };
+            this.Unloaded += (_, __) => this.Model.PropertyChanged -= this.onModelChanged;
         }
 
         private void OnRestartAsAdmin(object sender, RoutedEventArgs e) => Shell.RestartAsAdministrator();

@@ -19,6 +19,9 @@ public sealed partial class ResultsView : UserControl
 
 	private static AppModel Model => MainWindow.Instance.Model;
 
+	private System.ComponentModel.PropertyChangedEventHandler? _onModelChanged;
+	private System.Collections.Specialized.NotifyCollectionChangedEventHandler? _onCollectorChanged;
+
 	public ResultsView()
 	{
 		InitializeComponent();
@@ -41,7 +44,7 @@ public sealed partial class ResultsView : UserControl
 		// the view matches the model's state at that point.
 		Loaded += (_, _) =>
 		{
-			Model.PropertyChanged += (_, e) =>
+			Model.PropertyChanged += _onModelChanged = (_, e) =>
 			{
 				switch (e.PropertyName)
 				{
@@ -76,7 +79,7 @@ public sealed partial class ResultsView : UserControl
 			};
 			// A collector change flips each row's Collected state, so the list is re-rendered
 			// along with the chips.
-			Model.Collector.CollectionChanged += (_, _) =>
+			Model.Collector.CollectionChanged += _onCollectorChanged = (_, _) =>
 			{
 				RenderCollector();
 				RenderList();
@@ -87,6 +90,11 @@ public sealed partial class ResultsView : UserControl
 			RenderCollector();
 			RenderTools();
 			RenderSearch();
+		};
+		Unloaded += (_, _) =>
+		{
+			Model.PropertyChanged -= _onModelChanged;
+			Model.Collector.CollectionChanged -= _onCollectorChanged;
 		};
 	}
 

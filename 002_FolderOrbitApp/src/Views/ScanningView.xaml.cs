@@ -15,6 +15,7 @@ public sealed partial class ScanningView : UserControl
     AppModel Model => MainWindow.Instance.Model;
     double? _fraction;
     double _spin;
+    System.ComponentModel.PropertyChangedEventHandler? _onModelChanged;
 
     public ScanningView()
     {
@@ -25,13 +26,14 @@ public sealed partial class ScanningView : UserControl
         // updates follow Progress directly.
         Loaded += (_, _) =>
         {
-            Model.PropertyChanged += (_, e) =>
+            Model.PropertyChanged += _onModelChanged = (_, e) =>
             {
                 if (e.PropertyName is nameof(AppModel.Progress) or nameof(AppModel.ScanTarget)) Update();
                 if (e.PropertyName == nameof(AppModel.Phase))
                     Animate(Model.Phase == Phase.Scanning);
             };
         };
+        Unloaded += (_, _) => Model.PropertyChanged -= _onModelChanged;
     }
 
     void Animate(bool on)
