@@ -44,13 +44,13 @@ public partial class App : Application
     {
         // Read once and shared by every derived style, so all of them get the same font instance.
         var font = (FontFamily)Resources["ContentControlThemeFontFamily"];
-        var ourStyles = new[] { "CaptionTextBlockStyle", "BodyTextBlockStyle", "BodyStrongTextBlockStyle",
+        var styleKeys = new[] { "CaptionTextBlockStyle", "BodyTextBlockStyle", "BodyStrongTextBlockStyle",
                                 "BodyLargeTextBlockStyle", "BodyLargeStrongTextBlockStyle", "SubtitleTextBlockStyle",
                                 "TitleTextBlockStyle", "TitleLargeTextBlockStyle", "DisplayTextBlockStyle" };
         // Our own keys are de-targeted in App.xaml (applied per element) because a
         // TargetType style here would become the DefaultStyleKey for every TextBlock.
-        ourStyles = [.. ourStyles, "SectionHeader", "SecondaryText", "SecondaryCaption"];
-        foreach (var key in ourStyles)
+        styleKeys = [.. styleKeys, "SectionHeader", "SecondaryText", "SecondaryCaption"];
+        foreach (var key in styleKeys)
         {
             // BasedOn keeps every other setter of the original style; only FontFamily is
             // overridden.

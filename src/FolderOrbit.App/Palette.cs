@@ -45,10 +45,10 @@ public static class Palette
         if (cmp.Delta(n) is not { } d || d == 0) return baseline;
         // Divides by the larger of the current and previous size, at least 1, so a shrink to zero
         // does not divide by zero.
-        double emphasis = Math.Max(Math.Max(n.Size, n.Size - d), 1);
+        double larger = Math.Max(Math.Max(n.Size, n.Size - d), 1);
         // Any change starts at 0.25 intensity; a change of 30% of the larger size saturates it at
         // 1.
-        double intensity = Math.Min(1, 0.25 + 2.5 * Math.Abs(d) / emphasis);
+        double intensity = Math.Min(1, 0.25 + 2.5 * Math.Abs(d) / larger);
         // Stronger changes get more saturated and slightly darker.
         return Hsb(d > 0 ? 0.07 : 0.36,  // orange grew / green shrank
                    0.15 + 0.6 * intensity,

@@ -214,7 +214,7 @@ public sealed class ChartView : Grid
         var ds = args.DrawingSession;
         var c = ChartCenter;
         var ring = IsDark ? Color.FromArgb(0xFF, 0x20, 0x20, 0x20) : Color.FromArgb(0xFF, 0xF3, 0xF3, 0xF3);
-        var hover = Color.FromArgb(89, 0, 0, 0);
+        var collectedWash = Color.FromArgb(89, 0, 0, 0);
         foreach (var seg in Model.Segments)
         {
             var (inner, outer) = _geo.Radii(seg.Depth);
@@ -226,7 +226,7 @@ public sealed class ChartView : Grid
             // Collected nodes get a translucent dark wash over their normal fill, so the change
             // colours stay readable underneath.
             if (seg.Node is { } n && Model.IsCollected(n))
-                ds.FillGeometry(g, hover);
+                ds.FillGeometry(g, collectedWash);
         }
         // The core, with its drop shadow.
         float radius = (float)_geo.InnerRadius - 2;
@@ -467,16 +467,16 @@ public sealed class ChartView : Grid
 
         // Hovered from elsewhere, with no pointer over the chart.
         if (Model.Hovered is not { } node || node.IsSynthetic) return;
-        if (Model.Segments.FirstOrDefault(s => s.Node == node) is { } seg2)
+        if (Model.Segments.FirstOrDefault(s => s.Node == node) is { } nodeSegment)
         {
-            ShowTooltip(node.Path, Outside(seg2.Depth, seg2.MidAngle), Direction(seg2.MidAngle));
+            ShowTooltip(node.Path, Outside(nodeSegment.Depth, nodeSegment.MidAngle), Direction(nodeSegment.MidAngle));
             return;
         }
         // Grouped into a small-items sector: mark where it sits.
-        var was = Model.Segments.Where(s => s.Parent == node.Parent).ToList();
-        if (was.Count == 0) return;
-        var last = was.MaxBy(s => s.EndAngle)!;
-        double angle = was.FirstOrDefault(s => s.IsAggregate)?.MidAngle ?? last.EndAngle;
+        var siblings = Model.Segments.Where(s => s.Parent == node.Parent).ToList();
+        if (siblings.Count == 0) return;
+        var last = siblings.MaxBy(s => s.EndAngle)!;
+        double angle = siblings.FirstOrDefault(s => s.IsAggregate)?.MidAngle ?? last.EndAngle;
         var at = ArcMid(last.Depth, angle);
         // Half the 11 px dot, so the dot is centred on the point.
         Canvas.SetLeft(_dot, at.X - 5.5);

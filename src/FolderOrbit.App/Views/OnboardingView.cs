@@ -231,18 +231,18 @@ public sealed class OnboardingView : Grid
             CenterText(L.S(elevated ? "Ready_Body" : "ReadyAdmin_Body"), "SecondaryText"));
         if (!elevated)
         {
-            var box = new Button { Content = L.S("Admin_Button"), HorizontalAlignment = HorizontalAlignment.Center };
+            var adminButton = new Button { Content = L.S("Admin_Button"), HorizontalAlignment = HorizontalAlignment.Center };
             // Marks the tour as seen and saves it before restarting, so the elevated instance does
             // not show the tour again. Finish() is not called here, so the in-place hints are not
             // started from this button.
-            box.Click += (_, _) =>
+            adminButton.Click += (_, _) =>
             {
                 var model = MainWindow.Instance.Model;
                 model.Settings.OnboardingDone = true;
                 model.SaveSettings();
                 Shell.RestartAsAdministrator();
             };
-            panel.Children.Add(box);
+            panel.Children.Add(adminButton);
         }
         panel.Children.Add(CenterText(L.S("Ready_Note"), "SecondaryCaption"));
         return panel;

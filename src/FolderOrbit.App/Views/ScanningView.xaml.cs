@@ -90,10 +90,10 @@ public sealed partial class ScanningView : UserControl
         // Pulling the radius in by 9, half the 18-wide stroke, keeps the ring inside the control.
         var r = System.Math.Min(c.X, c.Y) - 9;
 
-        var truck = ActualTheme == ElementTheme.Dark
+        var track = ActualTheme == ElementTheme.Dark
             ? Palette.Gray(1, 0.1)
             : Palette.Gray(0, 0.08);
-        ds.DrawCircle(c, r, truck, 18);
+        ds.DrawCircle(c, r, track, 18);
 
         var start = _fraction is null ? _spin : 0;
         // An unknown total draws a fixed arc of 0.28 of a turn that rotates with _spin.
