@@ -203,8 +203,8 @@ public static class ScanCache
             long size = r.ReadInt64();
             long items = r.ReadInt64();
             uint kids = r.ReadUInt32();
-            // Kind values above 4 read as File instead of failing, so unknown kinds still load.
-            var kind = (b & 0x7F) switch { var k when k <= 4 => (NodeKind)k, _ => NodeKind.File };
+            // Kind values above Hidden read as File instead of failing, so unknown kinds still load.
+            var kind = (b & 0x7F) switch { var k when k <= (int)NodeKind.Hidden => (NodeKind)k, _ => NodeKind.File };
             // A child count above int.MaxValue overflows the checked cast and is reported as
             // corruption.
             return (new FileNode(name, kind, size, items, rootPath) { IsUnreadable = (b & 0x80) != 0 }, checked((int)kids));

@@ -478,9 +478,9 @@ public sealed class ChartView : Grid
         var last = siblings.MaxBy(s => s.EndAngle)!;
         double angle = siblings.FirstOrDefault(s => s.IsAggregate)?.MidAngle ?? last.EndAngle;
         var at = ArcMid(last.Depth, angle);
-        // Half the 11 px dot, so the dot is centred on the point.
-        Canvas.SetLeft(_dot, at.X - 5.5);
-        Canvas.SetTop(_dot, at.Y - 5.5);
+        // Half the dot's width, so the dot is centred on the point.
+        Canvas.SetLeft(_dot, at.X - _dot.Width / 2);
+        Canvas.SetTop(_dot, at.Y - _dot.Height / 2);
         _dot.Visibility = Visibility.Visible;
         ShowTooltip(L.F("GroupedWithSmall", node.Path), Outside(last.Depth, angle), Direction(angle));
     }
@@ -520,7 +520,7 @@ public sealed class ChartView : Grid
         return ChartCenter + new Vector2((float)(r * Math.Cos(a)), (float)(r * Math.Sin(a)));
     }
 
-    private Vector2 Outside(int depth, double angle) => Polar(_geo.Radii(depth).Item2 + 16, angle);
+    private Vector2 Outside(int depth, double angle) => Polar(_geo.Radii(depth).Outer + 16, angle);
 
     private Vector2 ArcMid(int depth, double angle)
     {

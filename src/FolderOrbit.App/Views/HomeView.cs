@@ -394,7 +394,7 @@ namespace FolderOrbit.App.Views
         private async System.Threading.Tasks.Task ChooseFolder()
         {
             // The picker is tied to the main window's id so it opens as that window's dialog.
-            var picker = new FolderPicker(global::FolderOrbit.App.MainWindow.Instance.AppWindow.Id);
+            var picker = new FolderPicker(MainWindow.Instance.AppWindow.Id);
             var folder = await picker.PickSingleFolderAsync();
             var path = folder?.Path;
             // A cancelled picker gives a null folder, so it returns here without adding anything.

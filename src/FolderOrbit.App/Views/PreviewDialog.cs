@@ -24,8 +24,7 @@ public sealed class PreviewDialog : ContentDialog
                 Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform,
             }
             : ChartView.NodeIcon(node, 64));
-        var size = Ui.Numeric(Format.Bytes(node.Size), "SubtitleTextBlockStyle");
-        panel.Children.Add(size);
+        panel.Children.Add(Ui.Numeric(Format.Bytes(node.Size), "SubtitleTextBlockStyle"));
         if (node.IsDirectory)
             panel.Children.Add(Ui.Numeric(L.F("Files", Format.Count(node.ItemCount)), "SecondaryText"));
         var path = Ui.Text(node.Path, "PathCaption");

@@ -113,8 +113,7 @@ public sealed partial class ResultsView : UserControl
 		Breadcrumb.Children.Add(home);
 
 		if (Model.Current is not { } current) return;
-		var ancestry = current.Ancestry;
-		foreach (var node in ancestry)
+		foreach (var node in current.Ancestry)
 		{
 			Breadcrumb.Children.Add(new FontIcon
 			{
@@ -217,7 +216,7 @@ public sealed partial class ResultsView : UserControl
 	{
 		var node = e.Items.FirstOrDefault() switch
 		{
-			RowItem r => (FileNode?)r.Node,
+			RowItem r => r.Node,
 			SearchRowItem s => s.Node,
 			_ => null
 		};
