@@ -10,7 +10,7 @@ public enum ChartHitKind
     Outside,
 }
 
-// Geometryn osumatestin tulos — mitä rengasta ja kulmaa osoitin osoittaa.
+// The geometry's hit-test result — which ring and angle the pointer points at.
 public readonly record struct ChartHit(ChartHitKind Kind, int Depth = 0, double Angle = 0)
 {
     public static readonly ChartHit Center = new(ChartHitKind.Center);

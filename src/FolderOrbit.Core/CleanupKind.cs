@@ -1,7 +1,7 @@
 namespace FolderOrbit.Core;
 
 /// <summary>
-/// Siivouksen kategoria.
+/// Cleanup category.
 /// </summary>
 public enum CleanupKind
 {

@@ -1,8 +1,8 @@
 namespace FolderOrbit.Core;
 
 /// <summary>
-/// Tiedostotyyppien luokittelu päätteen perusteella — seitsemän luokkaa.
-/// Järjestys: video, kuvat, audio, asiakirjat, arkistot, sovellukset, kehittäjä.
+/// File kinds by extension — seven kinds.
+/// Order: video, images, audio, documents, archives, apps, developer.
 /// </summary>
 public enum FileKind { Video, Images, Audio, Documents, Archives, Apps, Developer }
 
@@ -38,7 +38,7 @@ public static class FileKinds
         return dot > 0 ? name[(dot + 1)..] : "";
     }
 
-    /// <summary>Solmun tyyppi kaaviossa — null, jos jää "Muu"-koriin.</summary>
+    /// <summary>The node's kind in the chart — null when it falls in the "Other" bin.</summary>
     public static FileKind? Of(FileNode node)
     {
         // Files go only by extension; directories only by the folder names below.
@@ -46,8 +46,8 @@ public static class FileKinds
             return Index.TryGetValue(Ext(node.Name), out var kind) ? kind : null;
         if (DeveloperFolders.Contains(node.Name))
             return FileKind.Developer;
-        // bin/obj lasketaan kehittäjätyyppiin vain .NET-projektin kohdalla — yleisnimi
-        // ei muuten kerro kansion sisällöstä.
+        // bin/obj count as developer only in a .NET project — the generic name says
+        // nothing else about the folder's contents.
         if ((node.Name.Equals("bin", StringComparison.OrdinalIgnoreCase)
              || node.Name.Equals("obj", StringComparison.OrdinalIgnoreCase))
             && node.Parent?.Children.Any(c => c.Name.EndsWith(".csproj", StringComparison.OrdinalIgnoreCase)) == true)
@@ -56,7 +56,7 @@ public static class FileKinds
     }
 }
 
-/// <summary>Hakusuodin — mitä tiedostoja kaaviossa näytetään.</summary>
+/// <summary>Search filter — which files the chart shows.</summary>
 public sealed record SearchQuery(string Text = "", long MinSize = 0, FileKind? Kind = null)
 {
     /// <summary>
@@ -66,12 +66,12 @@ public sealed record SearchQuery(string Text = "", long MinSize = 0, FileKind? K
 }
 
 /// <summary>
-/// Puuhaku — käy puun läpi ja palauttaa enintään limit osumaa suurimmasta alkaen.
-/// Tyypitetty kansio-osuma päättää haaran: sen sisältöön ei mennä.
+/// Tree search — walks the tree and returns at most limit hits, biggest first.
+/// A typed folder hit ends its branch: its contents are not entered.
 /// </summary>
 public static class TreeSearch
 {
-    // Kulttuurista riippumaton vertailu, joka ohittaa kirjainkoon ja tarkkeet.
+    // Culture-independent comparison that ignores case and accents.
     private static readonly System.Globalization.CompareInfo Compare =
         System.Globalization.CultureInfo.InvariantCulture.CompareInfo;
 

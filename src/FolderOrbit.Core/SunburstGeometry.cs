@@ -1,7 +1,7 @@
 namespace FolderOrbit.Core;
 
-// Sunburst-kaavion puhdas geometria — missä renkaat piirretään ja mitä
-// osoitinpiste tarkoittaa.
+// The sunburst chart's pure geometry — where the rings are drawn and what a
+// pointer position means.
 public sealed record SunburstGeometry
 {
     public SunburstGeometry(double centerX, double centerY, double radius, int maxDepth,
@@ -26,7 +26,7 @@ public sealed record SunburstGeometry
 
     public double InnerRadius => Radius * CenterRatio;
 
-    /// <summary>Sisimmän renkaan leveys; ulommat renkaat kapenevat Falloff-kertoimella.</summary>
+    /// <summary>The innermost ring's width; outer rings narrow by the Falloff factor.</summary>
     private double Unit
     {
         get
@@ -39,7 +39,7 @@ public sealed record SunburstGeometry
         }
     }
 
-    /// <summary>Renkaan säteet syvyydelle depth (≥1): sisäsäde ja ulkosäde.</summary>
+    /// <summary>The ring's radii at depth (≥1): inner radius and outer radius.</summary>
     public (double Inner, double Outer) Radii(int depth)
     {
         double r = InnerRadius, w = Unit;
@@ -54,7 +54,7 @@ public sealed record SunburstGeometry
         double d = Math.Sqrt(dx * dx + dy * dy);
         if (d <= InnerRadius) return ChartHit.Center;
         if (d > Radius) return ChartHit.Outside;
-        // Kulma ylhäältä myötäpäivään.
+        // Angle clockwise from the top.
         double angle = Math.Atan2(dy, dx) + Math.PI / 2;
         if (angle < 0) angle += 2 * Math.PI;
         if (angle >= 2 * Math.PI) angle -= 2 * Math.PI;
