@@ -478,7 +478,7 @@ public sealed class ChartView : Grid
         var last = siblings.MaxBy(s => s.EndAngle)!;
         double angle = siblings.FirstOrDefault(s => s.IsAggregate)?.MidAngle ?? last.EndAngle;
         var at = ArcMid(last.Depth, angle);
-        // Half the dot's width, so the dot is centred on the point.
+        // Half the dot's size, so the dot is centred on the point.
         Canvas.SetLeft(_dot, at.X - _dot.Width / 2);
         Canvas.SetTop(_dot, at.Y - _dot.Height / 2);
         _dot.Visibility = Visibility.Visible;
